@@ -117,6 +117,46 @@ namespace ClientApp
         // Mutex around single instance
         Mutex singleInstanceMutex;
 
+        public MainWindow(string[] args)
+        {
+            InitializeComponent();
+
+            Log = LogManager.GetLogger(typeof(MainWindow));
+
+            // Only one instance may run; a second one quits
+            bool createdNew;
+            singleInstanceMutex = new Mutex(true, Constants.APPNAME + ".ClientApp", out createdNew);
+            if (!createdNew)
+            {
+                Log.Debug("Another instance is already running; exiting.");
+                Application.Current.Shutdown();
+                return;
+            }
+
+            bannerVersionText.Text = Constants.APPVERSION;
+
+            // Client side of the pipe to the service
+            ipc = new IPC(false);
+
+            // OnSvcStatusTimer dispatches its own UI writes
+            svcStatusTimer = new System.Timers.Timer(SVC_STATUS_TIMER_INTERVAL);
+            svcStatusTimer.Elapsed += OnSvcStatusTimer;
+
+            // Elapsed fires on a pool thread, but CheckIfRegistered changes the UI
+            registrationTimer = new System.Timers.Timer(REGISTRATION_TIMER_INTERVAL);
+            registrationTimer.Elapsed += (sender, e) => Dispatcher.BeginInvoke(new Action(() => CheckIfRegistered(sender, e)));
+
+            // /prompt asks for the BitLocker info, anything else checks registration
+            if (args.Length > 0 && args[0] == "/prompt")
+            {
+                ChangeToState(STATE_PROMPT_QUERY_SVC);
+            }
+            else
+            {
+                ChangeToState(STATE_CHECKREGISTERED);
+            }
+        }
+
         // Update the UI state to reflect the validity of the input
         // so the user knows what's going on
         private void UpdateSaveBtnState()
