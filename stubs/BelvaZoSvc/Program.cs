@@ -65,7 +65,7 @@ namespace BelvaZoSvc
                 }
                 catch (IOException e)
                 {
-                    // Client closed the connection
+                    // Client closed the connection, or the prompt file could not be read
                     Console.WriteLine("Discarding request: " + e.Message);
                 }
                 finally
