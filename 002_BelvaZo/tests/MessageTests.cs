@@ -8,13 +8,13 @@ namespace BelvaZo.Tests
         [Fact]
         public void WireFormatGivesBackTheSameMessage()
         {
-            var sent = new Message(IPC.IPC_CMD_WDE_INFO, new[] { "285714", "jo@example.com" });
+            var sent = new Message(IPC.IPC_CMD_WDE_INFO, new[] { "Blue=sky;42%3D", "jo@example.com" });
             sent.PopulateResponse(Constants.ERR_INVALIDPARAM, new[] { "bad", "input" });
 
             Message received = Message.StringToMessage(Message.MessageToString(sent));
 
             Assert.Equal(IPC.IPC_CMD_WDE_INFO, received.cmd);
-            Assert.Equal(new[] { "285714", "jo@example.com" }, received.cmdArgs);
+            Assert.Equal(new[] { "Blue=sky;42%3D", "jo@example.com" }, received.cmdArgs);
             Assert.Equal(Constants.ERR_INVALIDPARAM, received.responseCode);
             Assert.Equal(new[] { "bad", "input" }, received.responseArgs);
         }
@@ -24,6 +24,8 @@ namespace BelvaZo.Tests
         [InlineData("")]
         [InlineData("1002;no-response-part")]
         [InlineData("1002=0=1")]
+        [InlineData("1002;x=ok")]
+        [InlineData("abc=0")]
         public void EmptyOrMalformedLineGivesEmptyMessage(string line)
         {
             Message msg = Message.StringToMessage(line);

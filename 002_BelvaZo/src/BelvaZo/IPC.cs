@@ -273,10 +273,10 @@ namespace BelvaZo
                     return ret;
                 }
 
-                string[] strs = msgs[0].Split(';');
-                if (strs.Length > 0)
+                string[] strs = Array.ConvertAll(msgs[0].Split(';'), UnescapeArg);
+                if (strs.Length > 0 && !Int32.TryParse(strs[0], out ret.cmd))
                 {
-                    ret.cmd = Convert.ToInt32(strs[0]);
+                    return new Message();
                 }
                 if (strs.Length > 1)
                 {
@@ -284,10 +284,10 @@ namespace BelvaZo
                     System.Array.Copy(strs, 1, ret.cmdArgs, 0, ret.cmdArgs.Length);
                 }
 
-                strs = msgs[1].Split(';');
-                if (strs.Length > 0)
+                strs = Array.ConvertAll(msgs[1].Split(';'), UnescapeArg);
+                if (strs.Length > 0 && !Int32.TryParse(strs[0], out ret.responseCode))
                 {
-                    ret.responseCode = Convert.ToInt32(strs[0]);
+                    return new Message();
                 }
                 if (strs.Length > 1)
                 {
@@ -303,15 +303,26 @@ namespace BelvaZo
                 sb.Append(msg.cmd);
                 if (msg.cmdArgs != null && msg.cmdArgs.Length > 0)
                 {
-                    sb.Append(";" + string.Join(";", msg.cmdArgs));
+                    sb.Append(";" + string.Join(";", Array.ConvertAll(msg.cmdArgs, EscapeArg)));
                 }
                 sb.Append("=");
                 sb.Append(msg.responseCode);
                 if (msg.responseArgs != null && msg.responseArgs.Length > 0)
                 {
-                    sb.Append(";" + string.Join(";", msg.responseArgs));
+                    sb.Append(";" + string.Join(";", Array.ConvertAll(msg.responseArgs, EscapeArg)));
                 }
                 return sb.ToString();
+            }
+
+            // '=' and ';' separate the parts of the line, so arguments carry them (and the '%' escape itself) escaped
+            private static string EscapeArg(string arg)
+            {
+                return arg?.Replace("%", "%25").Replace(";", "%3B").Replace("=", "%3D");
+            }
+
+            private static string UnescapeArg(string arg)
+            {
+                return arg.Replace("%3D", "=").Replace("%3B", ";").Replace("%25", "%");
             }
             
         }
