@@ -124,6 +124,11 @@ namespace BelvaZo
             Message msg = _serverListenTask.Result;
 
             _serverListenTask = null; // server now responds to this request with PostResponse; reset values for next one
+            if (msg == null)
+            {                                      // client closed without a request; nothing to respond to, so listen for the next one
+                serverPipe.Disconnect();
+                _serverListenTask = GetNextMessage(serverPipe);
+            }
             
             return msg;
         }
