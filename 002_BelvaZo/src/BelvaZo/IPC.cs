@@ -351,6 +351,10 @@ namespace BelvaZo
             } catch (System.IO.IOException)
             {
             }
+            finally
+            {
+                client.Dispose();
+            }
             return null;
         }
 
@@ -365,14 +369,18 @@ namespace BelvaZo
             }
             catch (System.TimeoutException)
             {
+                client.Dispose();
                 return null;
             }
-            SerializeMessageToStream(msg, client);
+            using (client)
+            {
+                SerializeMessageToStream(msg, client);
 
-            // wait to read a message
-            var sr = new System.IO.StreamReader(client);
-            string s = await sr.ReadLineAsync();
-            return Message.StringToMessage(s);
+                // wait to read a message
+                var sr = new System.IO.StreamReader(client);
+                string s = await sr.ReadLineAsync();
+                return Message.StringToMessage(s);
+            }
         }
 
         // Creates an IPC Message before using above async client method
