@@ -46,14 +46,15 @@ namespace BelvaZo.Tests
         }
 
         [Theory]
-        [InlineData("Bluesky42x", true, null)]
-        [InlineData("bluesky42x", false, "at least 3 of the following")]
-        [InlineData("Tester-Blue42", false, "cannot contain your account name")]
-        public void ComplexPassphraseNeedsThreeClassesAndNoAccountName(string passphrase, bool valid, string expected)
+        [InlineData("tester", "Bluesky42x", true, null)]
+        [InlineData("tester", "bluesky42x", false, "at least 3 of the following")]
+        [InlineData("tester", "Tester-Blue42", false, "cannot contain your account name")]
+        [InlineData(null, "Bluesky42x", true, null)]
+        public void ComplexPassphraseNeedsThreeClassesAndNoAccountName(string account, string passphrase, bool valid, string expected)
         {
             var messages = new List<string>();
 
-            Assert.Equal(valid, ComplexPassphraseRules(8, "tester", "CORP/tester").isValid(passphrase, messages));
+            Assert.Equal(valid, ComplexPassphraseRules(8, account, "CORP/tester").isValid(passphrase, messages));
             if (expected != null)
             {
                 Assert.Contains(messages, m => m.Contains(expected));

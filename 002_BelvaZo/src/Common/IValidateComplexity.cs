@@ -197,15 +197,18 @@ namespace Common
         public virtual bool isValid(String pwd, List<String> errs)
         {
             int count = 0;
+            // a missed class only counts as an error when too few classes are met
+            List<String> classErrs = new List<String>();
             foreach (IValidator val in validators)
             {
-                if (val.isValid(pwd, errs))
+                if (val.isValid(pwd, classErrs))
                 {
                     count++;
                 }
             }
             if (count < complexity)
             {
+                errs.AddRange(classErrs);
                 errs.Add(String.Format("Passphrase/PIN must contain at least {0} of the following: ", complexity) +
                     "upper-case letters, lower-case letters, numbers, non-alphanumeric characters");
             }
@@ -239,7 +242,7 @@ namespace Common
             bool ret = true;
             pwd = pwd.ToLower();
 
-            if (pwd.Contains(accountName))
+            if (!String.IsNullOrEmpty(accountName) && pwd.Contains(accountName))
             {
                 ret = false;
                 errs.Add("Passphrase/PIN cannot contain your account name");
