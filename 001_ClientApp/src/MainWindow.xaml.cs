@@ -470,6 +470,8 @@ namespace ClientApp
 
             try
             {
+                this._svcStatusCheckInProgress = true;
+
                 // Container to build info for display
                 String desc = null;
 
@@ -516,6 +518,10 @@ namespace ClientApp
                     statusTextBlock.Text = ex.Message;
                 });
                 Log.Error("Error contacting service", ex);
+            }
+            finally
+            {
+                this._svcStatusCheckInProgress = false;
             }
         }
 
