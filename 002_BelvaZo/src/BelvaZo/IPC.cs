@@ -362,18 +362,16 @@ namespace BelvaZo
 
         public async Task<Message> client_DoRoundTripAsync(Message msg, int timeout = constTimeout)
         {
-            NamedPipeClientStream client = new NamedPipeClientStream(".", IPC_PIPE_NAME, PipeDirection.InOut);
-            try
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", IPC_PIPE_NAME, PipeDirection.InOut))
             {
-                await client.ConnectAsync(timeout);
-            }
-            catch (System.TimeoutException)
-            {
-                client.Dispose();
-                return null;
-            }
-            using (client)
-            {
+                try
+                {
+                    await client.ConnectAsync(timeout);
+                }
+                catch (System.TimeoutException)
+                {
+                    return null;
+                }
                 SerializeMessageToStream(msg, client);
 
                 // wait to read a message
