@@ -245,16 +245,16 @@ namespace ClientApp
                 this._registrationCheckInProgress = true;
 
                 // Check if we're checked in
-                Message response = await ipc.client_DoRoundTripAsync(1002, null, 30000);
+                Message response = await ipc.client_DoRoundTripAsync(IPC.IPC_CMD_ISREGISTERED, null, 30000);
 
                 // Not registered
-                if ((response != null) && (response.responseCode == -102))
+                if ((response != null) && (response.responseCode == Constants.ERR_NOTEXIST))
                 {
-                    // Any null response or code other than -102 and 0 changes nothing here, so the
+                    // Any null response or code other than ERR_NOTEXIST and OK changes nothing here, so the
                     // registration timer keeps polling.
                     ChangeToState(STATE_REGISTER);
                 }
-                else if (response != null && response.responseCode == 0)
+                else if (response != null && response.responseCode == Constants.OK)
                 {
                     // Otherwise we're registered, change to the status checking state
                     registrationTimer.Stop();
@@ -297,7 +297,7 @@ namespace ClientApp
             {
                 Log.Debug("Launching round trip to service");
                 // Waits up to 30 s for the reply.
-                var message = await ipc.client_DoRoundTripAsync(1007, null, 30000);
+                var message = await ipc.client_DoRoundTripAsync(IPC.IPC_CMD_GET_PROMPT_INFO, null, 30000);
                 if (message == null)
                 {
                     throw new Exception("Error contacting service");
@@ -308,7 +308,7 @@ namespace ClientApp
                 resultDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                 // The body is parsed before the code is checked so an error reply's "error" key
                 // can become the exception text.
-                if (message.responseCode != 0)
+                if (message.responseCode != Constants.OK)
                 {
                     string value = null;
                     if (resultDict.TryGetValue("error", out value))
@@ -476,7 +476,7 @@ namespace ClientApp
                 String desc = null;
 
                 // Query service information
-                Message response = await ipc.client_DoRoundTripAsync(1001, null, 30000);
+                Message response = await ipc.client_DoRoundTripAsync(IPC.IPC_CMD_GETSVCSTATUS, null, 30000);
                 if (response == null)
                 {
                     throw new Exception("Could not contact service");
@@ -507,7 +507,7 @@ namespace ClientApp
                 // We might occasionally run into a situation where we are connected
                 // but we don't see the flush, since the connection already closed, so a timeout
                 // indicates a successful round-trip. A little kludgy but works.
-                await ipc.client_DoRoundTripAsync(1005, null, REGISTRATION_TIMER_INTERVAL);
+                await ipc.client_DoRoundTripAsync(IPC.IPC_ANTIVIRUS_HELP, null, REGISTRATION_TIMER_INTERVAL);
 
             }
             catch (Exception ex)
@@ -642,12 +642,12 @@ namespace ClientApp
             {
 
                 // Send register message with email address to be registered
-                var response = await ipc.client_DoRoundTripAsync(1003, new string[] { EmailAddressTextBox.Text }, 30000);
+                var response = await ipc.client_DoRoundTripAsync(IPC.IPC_CMD_REGISTER, new string[] { EmailAddressTextBox.Text }, 30000);
                 if (response == null)
                 {
                     throw new Exception("Could not contact service");
                 }
-                else if (response.responseCode != 0)
+                else if (response.responseCode != Constants.OK)
                 {
                     throw new Exception(response.FormatError());
                 }
@@ -666,7 +666,7 @@ namespace ClientApp
                 // We might occasionally run into a situation where we are connected
                 // but we don't see the flush, since the connection already closed, so a timeout
                 // indicates a successful round-trip. A little kludgy but works.
-                await ipc.client_DoRoundTripAsync(1005, null, REGISTRATION_TIMER_INTERVAL);
+                await ipc.client_DoRoundTripAsync(IPC.IPC_ANTIVIRUS_HELP, null, REGISTRATION_TIMER_INTERVAL);
             }
             catch (Exception e)
             {
@@ -753,12 +753,12 @@ namespace ClientApp
 
             try
             {
-                var response = await ipc.client_DoRoundTripAsync(1006, args, 30000);
+                var response = await ipc.client_DoRoundTripAsync(IPC.IPC_CMD_WDE_INFO, args, 30000);
                 if (response == null)
                 {
                     throw new Exception("Error contacting service");
                 }
-                else if (response.responseCode != 0)
+                else if (response.responseCode != Constants.OK)
                 {
                     string errorText = response.FormatError();
                     Log.Debug("Error contacting server: " + errorText);
@@ -789,7 +789,7 @@ namespace ClientApp
         {
             string avApp = null;
 
-            var message = new Message(1004, null);
+            var message = new Message(IPC.IPC_ANTIVIRUS_NAME, null);
             try
             {
                 // Waits at most 5 s, reusing the registration interval constant.
