@@ -72,12 +72,12 @@ namespace Common
         {
             for (int pos=0; pos < pwd.Length-numSequentialCharsAllowed; pos++)
             {
-                int step = (int)pwd[pos + 1] - (int)pwd[pos];
+                int step = pwd[pos + 1] - pwd[pos];
                 int numChars = 2;
                 int end = Math.Min(pwd.Length, pos + numSequentialCharsAllowed + 1);
                 for (int x = pos + 2; x < end; x++)
                 {
-                    if ((int)pwd[x - 1] + step != (int)pwd[x])
+                    if (pwd[x - 1] + step != pwd[x])
                     {
                         break;
                     }
