@@ -10,18 +10,9 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using BelvaZo;
 using ClientApp.Properties;
-using Action = System.Action;
+using Common;
 using log4net;
 using Message = BelvaZo.IPC.Message;
-using IValidator=Common.IValidator;
-using LengthValidator = Common.LengthValidator;
-using NofMValidator=Common.NofMValidator;
-using UpperCaseValidator = Common.UpperCaseValidator;
-using LowerCaseValidator=Common.LowerCaseValidator;
-using DigitValidator=Common.DigitValidator;
-using AccountNameValidator=Common.AccountNameValidator;
-using SequenceValidator=Common.SequenceValidator;
-using NumericValidator=Common.NumericValidator;
 
 using Newtonsoft.Json;
 
@@ -112,7 +103,7 @@ namespace ClientApp
         bool complexPwd = false;
 
         // Passphrase validator
-        Common.PasswordValidator pwdValidator = new Common.PasswordValidator();
+        PasswordValidator pwdValidator = new PasswordValidator();
 
         // Mutex around single instance
         Mutex singleInstanceMutex;
@@ -431,7 +422,7 @@ namespace ClientApp
                     complexity.Add(new UpperCaseValidator(1, 0));
                     complexity.Add(new LowerCaseValidator(1, 0));
                     complexity.Add(new DigitValidator(1, 0));
-                    complexity.Add(new Common.NonAlphaNumValidator(1, 0));
+                    complexity.Add(new NonAlphaNumValidator(1, 0));
                     pwdValidator.Add(complexity);
 
                     // Check account name/full name aren't in password
